@@ -1,0 +1,11 @@
+namespace Kerosine.Core;
+
+/// <summary>The headers a subscription server reads a device from.</summary>
+public static class DeviceHeaders
+{
+    /// <summary>Empty values are left out rather than sent blank.</summary>
+    public static Dictionary<string, string> Build(string hwid, string os, string osVersion, string model) =>
+        new[] { ("x-hwid", hwid), ("x-device-os", os), ("x-ver-os", osVersion), ("x-device-model", model) }
+            .Where(h => !string.IsNullOrWhiteSpace(h.Item2))
+            .ToDictionary(h => h.Item1, h => h.Item2);
+}
