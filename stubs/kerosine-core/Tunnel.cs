@@ -2,6 +2,9 @@
 // tunnel's state from the requests it gets; with no engine and no adapter, nothing is carried.
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Runtime.Versioning;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using Kerosine.Core;
@@ -23,7 +26,7 @@ internal sealed class Tunnel
         while (!stop.IsCancellationRequested)
         {
             NamedPipeServerStream pipe;
-            try { pipe = new NamedPipeServerStream(ControlClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous); }
+            try { pipe = OperatingSystem.IsWindows() ? WindowsPipe() : new NamedPipeServerStream(ControlClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous); }
             catch (IOException e) { throw new CoreException("busy", e.Message); }
             await using (pipe)
             {
@@ -42,6 +45,20 @@ internal sealed class Tunnel
                 catch (Exception e) when (e is IOException or JsonException) { AppLog.Add("bad call: " + e.Message); }
             }
         }
+    }
+
+    /// <summary>
+    /// Started elevated, the pipe's default owner would be Administrators, which the client's
+    /// unelevated token only denies; signed-in users are let in explicitly.
+    /// </summary>
+    [SupportedOSPlatform("windows")]
+    private static NamedPipeServerStream WindowsPipe()
+    {
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+            PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        return NamedPipeServerStreamAcl.Create(ControlClient.PipeName, PipeDirection.InOut, 1,
+            PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, security);
     }
 
     private static async Task WatchAsync(int pid, CancellationTokenSource stop)
