@@ -259,6 +259,7 @@ public sealed class MainViewModel : Observable
         var profile = _store.SelectedProfile();
         if (profile == null)
         {
+            Applying = false;
             Toast(Loc.T("err_no_profile"));
             Page = "servers";
             return;
@@ -279,6 +280,7 @@ public sealed class MainViewModel : Observable
             }
             else
             {
+                Applying = false;
                 if (r == MessageBoxResult.No) Page = "split";
                 return;
             }
@@ -351,10 +353,9 @@ public sealed class MainViewModel : Observable
             _connecting = false;
             Busy = false;
             // Runs after _connecting is cleared, so the blank status is actually applied. It
-            // resets the stats to "—", clears the meter and updates the tray. Because the blank
-            // status maps to Disconnected, an Error phase set just above is also replaced here,
-            // and ErrorText is cleared.
-            ApplyStatus(new CoreStatus());
+            // resets the stats to "—", clears the meter and updates the tray. A failed stop
+            // keeps its Error phase and ErrorText: an error status without a cause leaves both.
+            ApplyStatus(new CoreStatus { State = Phase == Phase.Error ? "error" : "disconnected" });
         }
     }
 
@@ -363,8 +364,8 @@ public sealed class MainViewModel : Observable
         if (!IsActive) return;
         Applying = true;
         // Disconnect then connect. The routing change only takes effect on a fresh start. If the
-        // connect fails, the tunnel stays down in Error. Applying is cleared by ConnectAsync's
-        // finally block, including its early returns.
+        // connect fails, the tunnel stays down in Error. ConnectAsync clears Applying on every
+        // way out: its early returns and its finally block.
         await DisconnectAsync();
         await ConnectAsync();
     }
