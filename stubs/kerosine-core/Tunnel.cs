@@ -70,7 +70,9 @@ internal sealed class Tunnel
 
     private ControlResponse Handle(ControlRequest r)
     {
-        AppLog.Add("asked: " + r.Cmd + (r.Enabled is { } on ? (on ? " on" : " off") : ""));
+        // The client polls status every second; logging those would bury everything else.
+        if (r.Cmd is not ("status" or "logs"))
+            AppLog.Add("asked: " + r.Cmd + (r.Enabled is { } on ? (on ? " on" : " off") : ""));
         switch (r.Cmd)
         {
             case "status":
