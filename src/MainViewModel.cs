@@ -169,6 +169,9 @@ public sealed class MainViewModel : Observable
     public async Task InitAsync()
     {
         var available = await _host.IsAvailableAsync();
+        // A tunnel already up at start was started with the saved routing settings.
+        _appliedMode = Settings.SplitEnabled ? "split" : "full";
+        _appliedCount = Settings.SplitApps.Count;
         Phase = Phase.Disconnected;
         // Polling starts only if the host is reachable now. Otherwise ConnectAsync starts it after
         // EnsureAsync.
@@ -338,7 +341,7 @@ public sealed class MainViewModel : Observable
         try
         {
             var resp = await _host.Client.StopAsync();
-            if (!resp.Ok && resp.Error != null) throw new CoreException(resp.Error);
+            if (!resp.Ok) throw new CoreException(resp.Error ?? new CoreError());
             AppLog.Add("disconnected");
             Phase = Phase.Disconnected;
             ErrorText = null;

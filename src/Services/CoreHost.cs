@@ -37,7 +37,7 @@ public sealed class CoreHost
         if (!File.Exists(Paths.CoreExe)) throw new CoreException("core_missing", Paths.CoreExe);
 
         // Passes this process id so the core can tie its lifetime to this client.
-        RunElevated("run", "--parent-pid", Environment.ProcessId.ToString());
+        RunElevated("run", "--parent-pid", Environment.ProcessId.ToString())?.Dispose();
 
         // Polls up to 40 times at 500 ms, about 20 seconds, before giving up; cancellation
         // interrupts the wait.
@@ -51,7 +51,7 @@ public sealed class CoreHost
 
     public static async Task InstallServiceAsync()
     {
-        var p = RunElevated("install-service");
+        using var p = RunElevated("install-service");
         // Process.Start can return null with shell execute; then no exit code is checked.
         if (p != null)
         {
