@@ -216,8 +216,8 @@ public sealed class MainViewModel : Observable
             // The meter derives rates from the cumulative byte counters between samples. It yields
             // nothing until it has a previous sample, hence "—".
             var rate = _meter.Sample(s.ProxyUpload, s.ProxyDownload, Environment.TickCount64);
-            Down = rate is { } r ? Format.Speed(r.Item2) : "—";
-            Up = rate is { } r2 ? Format.Speed(r2.Item1) : "—";
+            Down = rate is { } r ? Format.Speed(r.Down) : "—";
+            Up = rate is { } r2 ? Format.Speed(r2.Up) : "—";
             Duration = Format.Duration(s.UptimeMs);
             Latency = st.LatencyMs > 0 ? st.LatencyMs + " ms" : "—";
             Received = Format.Bytes(s.ProxyDownload);
