@@ -67,7 +67,7 @@ public sealed class CoreHost
             UseShellExecute = true,   // a UAC prompt (verb=runas)
             Verb = "runas",
             WindowStyle = ProcessWindowStyle.Hidden,
-            Arguments = string.Join(' ', System.Linq.Enumerable.Select(args, a => $"\"{a}\"")),
+            Arguments = string.Join(' ', args.Select(a => $"\"{a}\"")),
         };
         try
         {
