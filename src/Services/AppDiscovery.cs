@@ -54,7 +54,7 @@ public static class AppDiscovery
                         {
                             Name = name,
                             ExePath = target,
-                            RootFolder = Path.GetDirectoryName(target)!,
+                            RootFolder = Path.GetDirectoryName(target),
                             Icon = IconOf(target),
                         };
                 }
@@ -89,9 +89,9 @@ public static class AppDiscovery
                 // a readable product title instead of the exe stem.
                 found[path] = new DiscoveredApp
                 {
-                    Name = string.IsNullOrWhiteSpace(desc) ? p.ProcessName : desc!,
+                    Name = string.IsNullOrWhiteSpace(desc) ? p.ProcessName : desc,
                     ExePath = path,
-                    RootFolder = Path.GetDirectoryName(path)!,
+                    RootFolder = Path.GetDirectoryName(path),
                     Icon = IconOf(path),
                 };
             }
