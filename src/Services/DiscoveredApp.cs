@@ -1,5 +1,4 @@
 using System.Windows.Media;
-using Kerosine.Core;
 
 namespace Kerosine.Services;
 
