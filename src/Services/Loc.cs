@@ -215,7 +215,7 @@ public static class Loc
         ["tray_running"] = ("Kerosine keeps running in the notification area while the VPN is connected.",
                             "Kerosine продолжает работать в области уведомлений, пока VPN подключён."),
 
-        // localized core errors, keyed by CoreError.Kind.From
+        // localized core errors, keyed by CoreError.Kind
         ["clipboard_empty"] = ("The clipboard is empty", "Буфер обмена пуст"),
         ["err_no_profile"] = ("Add and select a server first", "Сначала добавьте и выберите сервер"),
         ["err_permission"] = ("Administrator rights are required to create the VPN adapter", "Для создания VPN-адаптера нужны права администратора"),
