@@ -23,12 +23,14 @@ internal sealed class Tunnel
         if (parentPid is { } pid) _ = WatchAsync(pid, stop);
         var tunnel = new Tunnel();
         var utf8 = new UTF8Encoding(false);
-        while (!stop.IsCancellationRequested)
+        NamedPipeServerStream pipe;
+        try { pipe = OperatingSystem.IsWindows() ? WindowsPipe() : new NamedPipeServerStream(ControlClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous); }
+        catch (IOException e) { throw new CoreException("busy", e.Message); }
+        // One instance serves every call, disconnected after each: closing it between calls would,
+        // off Windows, reset a client already waiting on its socket.
+        await using (pipe)
         {
-            NamedPipeServerStream pipe;
-            try { pipe = OperatingSystem.IsWindows() ? WindowsPipe() : new NamedPipeServerStream(ControlClient.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous); }
-            catch (IOException e) { throw new CoreException("busy", e.Message); }
-            await using (pipe)
+            while (!stop.IsCancellationRequested)
             {
                 try { await pipe.WaitForConnectionAsync(stop.Token); }
                 catch (OperationCanceledException) { break; }
@@ -41,8 +43,11 @@ internal sealed class Tunnel
                     var request = JsonSerializer.Deserialize<ControlRequest>(line, ControlClient.Json)!;
                     await writer.WriteLineAsync(JsonSerializer.Serialize(tunnel.Handle(request), ControlClient.Json));
                     await writer.FlushAsync();
+                    // On Windows a disconnect drops what the client has not read yet.
+                    if (OperatingSystem.IsWindows()) pipe.WaitForPipeDrain();
                 }
                 catch (Exception e) when (e is IOException or JsonException) { AppLog.Add("bad call: " + e.Message); }
+                finally { pipe.Disconnect(); }
             }
         }
     }
